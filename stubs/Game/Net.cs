@@ -93,6 +93,8 @@ public sealed class ZNetScene
     {
         var crate = new GameObject("CargoCrate");
         crate.AddComponent<Container>();
+        // A prefab is no object in the scene.
+        GameObject.all.Remove(crate);
         prefabs[crate.name] = crate;
     }
 
