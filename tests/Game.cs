@@ -1,6 +1,7 @@
 // Starts the mods and the plug-in once, through the example's host, and reads what they print.
 using System;
 using System.IO;
+using PassiveTree;
 using PoVGalleonCrate.Example;
 using Xunit;
 
@@ -16,6 +17,13 @@ public static class Game
     /// Awake runs once a process, as in the game; returns what loading printed.
     /// </summary>
     public static string Start() => started.Value;
+
+    public static ItemDrop.ItemData Pack(Ship galleon)
+    {
+        var crate = Host.Crate();
+        ShipyardCrate.Pack(galleon, crate);
+        return crate;
+    }
 
     public static string Output(Action act)
     {

@@ -14,13 +14,6 @@ public class PackTests
 
     private static string[] Items(Container chest) => chest.GetInventory().GetAllItems().Select(i => $"{i.m_shared.m_name} x{i.m_stack}").ToArray();
 
-    private static ItemDrop.ItemData Pack(Ship galleon)
-    {
-        var crate = Host.Crate();
-        ShipyardCrate.Pack(galleon, crate);
-        return crate;
-    }
-
     [Fact]
     public void ARoundTripBringsBackValuesUpgradesAndCargo()
     {
@@ -36,7 +29,7 @@ public class PackTests
         Host.Chest(galleon, 1, out var cabin).GetInventory().AddItem(Host.Item("Iron", 5, 12f, teleportable: false));
 
         var deployed = Host.BuildGalleon();
-        ShipyardCrate.Unpack(deployed, Pack(galleon));
+        ShipyardCrate.Unpack(deployed, Game.Pack(galleon));
 
         hull = Host.Hull(deployed);
         Assert.Equal((2, 5, 1), (hull.GetInt("upgrade_cannon"), hull.GetInt("upgrade_sail_color"), hull.GetInt("upgrade_figurehead")));
@@ -61,7 +54,7 @@ public class PackTests
         Host.Chest(galleon, 2, out var unreadable);
         unreadable.Set(ZDOVars.s_items, new byte[] { 1, 2, 3 });
 
-        var crate = Pack(galleon);
+        var crate = Game.Pack(galleon);
 
         Assert.DoesNotContain(crate.m_customData.Keys, k => k.StartsWith("gr.galleon.chest."));
         Assert.Null(ZDOMan.instance.GetZDO(neverOpened.m_uid));
@@ -76,7 +69,7 @@ public class PackTests
         Host.Chest(galleon, 1, out var store).GetInventory().AddItem(Host.Item("Wood", 20, 2f));
         Host.Hull(galleon).Set(Host.Chests[1].LinkKey, default(ZDOID));
 
-        var crate = Pack(galleon);
+        var crate = Game.Pack(galleon);
 
         Assert.True(crate.m_customData.ContainsKey("gr.galleon.chest.1"));
         Assert.Null(ZDOMan.instance.GetZDO(store.m_uid));
@@ -87,7 +80,7 @@ public class PackTests
     {
         var galleon = Host.BuildGalleon();
         Host.Chest(galleon, 0, out _).GetInventory().AddItem(Host.Item("Wood", 20, 2f));
-        var crate = Pack(galleon);
+        var crate = Game.Pack(galleon);
         var deployed = Host.BuildGalleon();
         Host.Chest(deployed, 0, out _).GetInventory().AddItem(Host.Item("Stone", 30, 2f));
         var before = UnityEngine.Object.FindObjectsOfType<Container>();
@@ -105,7 +98,7 @@ public class PackTests
     {
         var galleon = Host.BuildGalleon();
         Host.Chest(galleon, 0, out _).GetInventory().AddItem(Host.Item("Wood", 20, 2f));
-        var crate = Pack(galleon);
+        var crate = Game.Pack(galleon);
         crate.m_customData.Remove("gr.galleon.v");
         var deployed = Host.BuildGalleon();
 
