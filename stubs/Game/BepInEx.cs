@@ -27,14 +27,8 @@ namespace BepInEx
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
 
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
+        // BepInEx orders the loading by it; here the host loads the mods first.
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     public class PluginInfo
@@ -62,12 +56,10 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource(string sourceName)
     {
-        public string SourceName { get; } = sourceName;
-
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
 
-        private void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
+        private void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{sourceName}] {data}");
     }
 }

@@ -98,7 +98,6 @@ public struct Vector3
     public static Vector3 up => new(0f, 1f, 0f);
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
-    public override string ToString() => $"({x:0.0}, {y:0.0}, {z:0.0})";
 }
 
 public struct Quaternion

@@ -17,7 +17,7 @@ public class Player : MonoBehaviour
 
 public static class MessageHud
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center }
 }
 
 public sealed class Localization
