@@ -41,19 +41,21 @@ public sealed class ShipHiddenContainerRoot : MonoBehaviour
 
     public Container GetOrCreateStorageAuthority(ShipHiddenContainerSystem.StorageDef def, Transform parent, out ZNetView view)
     {
-        if (stores.TryGetValue(Hull.GetZDOID(def.LinkKey), out var linked) && linked.GetComponent<ZNetView>().IsValid())
+        var hull = Hull;
+        if (stores.TryGetValue(hull.GetZDOID(def.LinkKey), out var linked))
         {
             view = linked.GetComponent<ZNetView>();
-            return linked;
+            if (view.IsValid()) { return linked; }
         }
         var store = new GameObject(def.HiddenPrefabName);
         store.transform.parent = parent;
         view = store.AddComponent<ZNetView>();
-        view.GetZDO().Set("galleon_container_slot", def.Slot);
-        view.GetZDO().Set("galleon_parent_ship_stable_id", Hull.GetString(StableIdKey));
-        Hull.Set(def.LinkKey, view.GetZDO().m_uid);
+        var zdo = view.GetZDO();
+        zdo.Set("galleon_container_slot", def.Slot);
+        zdo.Set("galleon_parent_ship_stable_id", hull.GetString(StableIdKey));
+        hull.Set(def.LinkKey, zdo.m_uid);
         var container = store.AddComponent<Container>();
-        stores[view.GetZDO().m_uid] = container;
+        stores[zdo.m_uid] = container;
         return container;
     }
 }
