@@ -300,8 +300,8 @@ internal static class Galleon
 
             // Searches inactive children too; with no ShipUpgradeTable the values are written but
             // not reapplied.
-            var watcher = ship.GetComponentInChildren(tableType, true);
-            if (watcher != null) { reapply.Invoke(watcher, null); }
+            var table = ship.GetComponentInChildren(tableType, true);
+            if (table != null) { reapply.Invoke(table, null); }
         }
         catch (Exception ex)
         {
