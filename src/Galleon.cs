@@ -239,7 +239,7 @@ internal static class Galleon
             crate.m_customData ??= new Dictionary<string, string>();
             // Marks the crate as carrying Galleon data even when no values or cargo follow;
             // Deployed and the crate patches look only for this key.
-            crate.m_customData[VersionKey] = 1.ToString(CultureInfo.InvariantCulture);
+            crate.m_customData[VersionKey] = FormatVersion.ToString(CultureInfo.InvariantCulture);
             if (count > 0) { crate.m_customData[ValuesKey] = data; }
             var filled = 0;
             var destroy = new List<ZDO>();
