@@ -614,8 +614,7 @@ internal static class Galleon
             for (var count = package.ReadInt(); count-- > 0;)
             {
                 var key = package.ReadString();
-                var type = package.ReadInt();
-                switch (type)
+                switch (package.ReadInt())
                 {
                     case FloatValue: package.ReadSingle(); break;
                     case LongValue: package.ReadLong(); break;
