@@ -11,13 +11,6 @@ public class CrateTests
 
     public CrateTests() => Game.Start();
 
-    private static ItemDrop.ItemData PackWith(params ItemDrop.ItemData[] cargo)
-    {
-        var galleon = Host.BuildGalleon();
-        foreach (var item in cargo) { Host.Chest(galleon, 0, out _).GetInventory().AddItem(item); }
-        return Game.Pack(galleon);
-    }
-
     [Fact]
     public void RemovalIsRefusedWhileAChestIsOpen()
     {
@@ -43,16 +36,16 @@ public class CrateTests
 
     [Fact]
     public void TheCrateWeighsItsCargo() =>
-        Assert.Equal(50f + 40f + 60f, ShipCrate.HoldWeight(PackWith(Host.Item("Wood", 20, 2f), Host.Item("Iron", 5, 12f))));
+        Assert.Equal(50f + 40f + 60f, ShipCrate.HoldWeight(Game.PackWith(Host.Item("Wood", 20, 2f), Host.Item("Iron", 5, 12f))));
 
     [Fact]
     public void OneItemThatMayNotTeleportMakesTheCrateNotPortable() =>
-        Assert.False(ShipCrate.PortableShip(PackWith(Host.Item("Wood", 20, 2f), Host.Item("Iron", 5, 12f, teleportable: false))));
+        Assert.False(ShipCrate.PortableShip(Game.PackWith(Host.Item("Wood", 20, 2f), Host.Item("Iron", 5, 12f, teleportable: false))));
 
     [Fact]
     public void ACrateWithoutCargoKeepsItsOwnWeightAndPortability()
     {
-        var crate = PackWith();
+        var crate = Game.PackWith();
         crate.m_shared.m_teleportable = false;
         Assert.Equal(50f, ShipCrate.HoldWeight(crate));
         Assert.False(ShipCrate.PortableShip(crate));

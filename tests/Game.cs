@@ -25,6 +25,14 @@ public static class Game
         return crate;
     }
 
+    // A Galleon with this cargo in its hold, packed.
+    public static ItemDrop.ItemData PackWith(params ItemDrop.ItemData[] cargo)
+    {
+        var galleon = Host.BuildGalleon();
+        foreach (var item in cargo) { Host.Chest(galleon, 0, out _).GetInventory().AddItem(item); }
+        return Pack(galleon);
+    }
+
     public static string Output(Action act)
     {
         var console = Console.Out;

@@ -78,9 +78,7 @@ public class PackTests
     [Fact]
     public void CargoForAChestThatHoldsItemsSpillsIntoCargoCratesByTheShip()
     {
-        var galleon = Host.BuildGalleon();
-        Host.Chest(galleon, 0, out _).GetInventory().AddItem(Host.Item("Wood", 20, 2f));
-        var crate = Game.Pack(galleon);
+        var crate = Game.PackWith(Host.Item("Wood", 20, 2f));
         var deployed = Host.BuildGalleon();
         Host.Chest(deployed, 0, out _).GetInventory().AddItem(Host.Item("Stone", 30, 2f));
         var before = UnityEngine.Object.FindObjectsOfType<Container>();
@@ -96,9 +94,7 @@ public class PackTests
     [Fact]
     public void ACrateWithoutTheVersionKeyDeploysUntouched()
     {
-        var galleon = Host.BuildGalleon();
-        Host.Chest(galleon, 0, out _).GetInventory().AddItem(Host.Item("Wood", 20, 2f));
-        var crate = Game.Pack(galleon);
+        var crate = Game.PackWith(Host.Item("Wood", 20, 2f));
         crate.m_customData.Remove("gr.galleon.v");
         var deployed = Host.BuildGalleon();
 
